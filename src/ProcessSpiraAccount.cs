@@ -312,7 +312,7 @@ namespace Branonor.KronoDesk.Service.Email.Service
 												//Save raw body as attachment
 												var att = Spira_RemoteDocument.GenerateFromMessage(msg, inc.ProjectId, inc.IncidentId.Value, Common.ApplicationClient.APIClasses.Spira_ArtifactTypeEnum.Incident, usr.UserId);
 												att = spiraLink.Document_Add(att);
-												EvtLogger.Info($"Message '{msgId}' saved as attachment #{att.AttachmentId} and added to artifact {type} #{artId}.");
+												EvtLogger.Info($"Message '{msgId}' saved as attachment #{att.AttachmentId} and added to artifact Incident #{inc.IncidentId}.");
 											}
 
 											try

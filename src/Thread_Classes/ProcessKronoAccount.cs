@@ -69,7 +69,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                 case EmailServerTypeEnum.Google:
                     emailServer = new GoogleClient(mEmailAccount);
                     break;
-                case EmailServerTypeEnum.Exchange:
+                case EmailServerTypeEnum.EWS:
                     emailServer = new EWSClient(mEmailAccount);
                     break;
                 default:
@@ -141,7 +141,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
 
                                 //If an artifact ID is found please add as note to artifact.
                                 //We're also checking to see if the user is on the CC list and not the sender. If they are on the CC Then we're going to add a normal ticket update.
-                                Krono_RemoteTicket ticketRetrieved = newTicketID.HasValue ? service.Ticket_GetById(newTicketID.Value) : null;
+                                Krono_RemoteTicket ticketRetrieved = newTicketID.HasValue ? service.Ticket_Retrieve(newTicketID.Value) : null;
                                 if (newTicketID.HasValue && ticketRetrieved != null)
                                 {
                                     try
@@ -195,7 +195,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                                                     attachment = service.Document_AddToTicket(attachment);
 
                                                     linkText = "<a href=\"" + mApplServer.ServerAppUrl.JoinUriSegments("Attachment\\{0}.aspx".Fmt(attachment.AttachmentId)) + "\">" + attachment.FilenameOrUrl + "</a>";
-                                                    linkLog = "Email message saved as Attachment #{0} to Ticket.".Fmt(attachment.ArtifactId);
+                                                    linkLog = "Email message saved as Attachment #{0} to Ticket.".Fmt(attachment.AttachmentId);
                                                 }
                                                 //Create a note, add the message as an attachment, add it, done.
                                                 string emailSummary = EmailUtils.MessageNoImportSummary(message, messageUID, null);
@@ -387,6 +387,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
 
                 //Save known message IDs back to disk
                 FileUtils.SaveMessageIDsForAccount(mEmailAccount.AccountID.Value, knownMessageIds);
+                emailServer.Disconnect();
             }
 
             EvtLogger.Exit();

@@ -83,9 +83,6 @@ namespace Tests
 			long id = (long)ticket["TicketId"];
 			Assert.Equal((long)user["UserId"], (long)ticket["OpenerId"]);
 			Assert.Equal(1, (int)ticket["ProductId"]);
-			var mailbox = new POP3Client(account);
-			Assert.Empty(mailbox.GetNewMessages(new List<string>()));
-			mailbox.Disconnect();
 
 			Host.Deliver(account, Host.Mail("Jane Doe <jane.doe@example.test>", $"RE: Scanner jams [TK:{id}]", "Thanks, it works.\n-- Reply above this line --\nThe paper gets stuck."));
 			Host.Deliver(account, Host.Mail("Joe Smith <joe.smith@example.test>", $"RE: Scanner jams [TK:{id}]", "Mine jams too."));
@@ -98,6 +95,9 @@ namespace Tests
 			Assert.Contains("recieved from a third party", (string)notes[1]["Text"]);
 			Assert.Contains("joe.smith@example.test", (string)notes[1]["Text"]);
 			Assert.Single(krono["tickets"], t => ((string)t["Name"]).Contains("Scanner jams"));
+			var mailbox = new POP3Client(account);
+			Assert.Empty(mailbox.GetNewMessages(new List<string>()));
+			mailbox.Disconnect();
 		}
 
 		[Fact]

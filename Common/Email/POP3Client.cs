@@ -11,6 +11,7 @@ namespace Branonor.KronoDesk.Service.Common.Email
 	public class POP3Client : IMailServerClient
 	{
 		readonly Pop3Client mClient = new Pop3Client();
+		IList<string> mUids = new List<string>();
 
 		public POP3Client(EmailServerAccountDetails account)
 		{
@@ -24,14 +25,14 @@ namespace Branonor.KronoDesk.Service.Common.Email
 		{
 			EvtLogger.Enter();
 			var messages = new Dictionary<string, MailMessage>();
-			var uids = mClient.GetMessageUids();
-			for (int i = 0; i < uids.Count; i++)
+			mUids = mClient.GetMessageUids();
+			for (int i = 0; i < mUids.Count; i++)
 			{
-				if (!knownIds.Contains(uids[i]))
+				if (!knownIds.Contains(mUids[i]))
 				{
 					var msg = new MailMessage();
 					msg.Load(mClient.GetStream(i));
-					messages[uids[i]] = msg;
+					messages[mUids[i]] = msg;
 				}
 			}
 			EvtLogger.Exit();
@@ -41,7 +42,7 @@ namespace Branonor.KronoDesk.Service.Common.Email
 		public void DeleteMessage(string id)
 		{
 			EvtLogger.Enter();
-			mClient.DeleteMessage(mClient.GetMessageUids().IndexOf(id));
+			mClient.DeleteMessage(mUids.IndexOf(id));
 			EvtLogger.Exit();
 		}
 

@@ -95,7 +95,7 @@ namespace Branonor.KronoDesk.Service.Email.Service
 				{
 					EvtLogger.Info($"Processing message: {msgId}");
 					//skip messages from the same account we're importing to... probably notifications.
-					if (!msg.From.Any(f => f.Address.ToLowerInvariant().Trim().Equals(mEmailAccount.AccountEmail.ToLowerInvariant().Trim())))
+					if (msg.From.Any() && !msg.From.Any(f => f.Address.ToLowerInvariant().Trim().Equals(mEmailAccount.AccountEmail.ToLowerInvariant().Trim())))
 					{
 						//check if the message passes the filter requirements
 						(bool ok, string reason) = EmailUtils.DoesMessageClearFilters(msg, mSettings);
@@ -360,8 +360,10 @@ namespace Branonor.KronoDesk.Service.Email.Service
 						EvtLogger.Warning(null, EmailUtils.MessageNoImportSummary(msg, msgId, "Email's 'From' address same as importing account or was blank."));
 					}
 				}
-				catch (Exception)
-				{ }
+				catch (Exception ex)
+				{
+					EvtLogger.Error(ex, $"While importing message '{msgId}'.");
+				}
 			}
 
 			//save processed id list
@@ -423,8 +425,9 @@ namespace Branonor.KronoDesk.Service.Email.Service
 				{
 					byte[] attachBa = null;
 					using (var ms = new MemoryStream())
+					using (var content = attach.GetContentStream())
 					{
-						attach.GetContentStream().CopyTo(ms);
+						content.CopyTo(ms);
 						attachBa = ms.ToArray();
 					}
 					Spira_RemoteDocument spiraAttach = new Spira_RemoteDocument()
@@ -469,8 +472,9 @@ namespace Branonor.KronoDesk.Service.Email.Service
 				{
 					byte[] attachBa = null;
 					using (var ms = new MemoryStream())
+					using (var content = res.GetContentStream())
 					{
-						res.GetContentStream().CopyTo(ms);
+						content.CopyTo(ms);
 						attachBa = ms.ToArray();
 					}
 					Spira_RemoteDocument spiraAttach = new Spira_RemoteDocument()

@@ -113,6 +113,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ASpiraMailThatFailsToImportIsLogged()
+		{
+			var account = Host.Account(EmailServerTypeEnum.IMAP);
+			account.ProductId = null;
+			Host.Deliver(account, Host.Mail("Fred Bloggs <fred.bloggs@example.test>", "No product to file it in", "Hello."));
+
+			string log = runLogged(Host.Settings(ApplicationTypeEnum.Spira, account));
+
+			Assert.Contains("ERROR While importing message '1'.", log);
+		}
+
+		[Fact]
 		public void ARefusedSpiraLoginAbortsTheRun()
 		{
 			var account = Host.Account(EmailServerTypeEnum.IMAP);

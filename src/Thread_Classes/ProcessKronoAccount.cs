@@ -106,7 +106,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                         EvtLogger.Info("Processing message: " + messageUID);
 
                         //Ignore the messages from our recieving email
-                        if (!message.From.Any(f => f.Address.ToLowerInvariant().Trim().Equals(mEmailAccount.AccountEmail.ToLowerInvariant().Trim())))
+                        if (message.From.Any() && !message.From.Any(f => f.Address.ToLowerInvariant().Trim().Equals(mEmailAccount.AccountEmail.ToLowerInvariant().Trim())))
                         {
                             //See if the message passes the filters set in the account proerties, as well as not being set as a block email
                             //If it passes, the bool is set to pass, else the filter that dropped the mail
@@ -573,8 +573,9 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                     //Parse attachment into krono remote model
                     byte[] bytes = null;
                     using (MemoryStream stream = new MemoryStream())
+                    using (Stream content = attachment.GetContentStream())
                     {
-                        attachment.GetContentStream().CopyTo(stream);
+                        content.CopyTo(stream);
                         bytes = stream.ToArray();
                     }
 
@@ -621,8 +622,9 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                     //Parse attachment into krono remote model
                     byte[] bytes = null;
                     using (MemoryStream stream = new MemoryStream())
+                    using (Stream content = lRes.GetContentStream())
                     {
-                        lRes.GetContentStream().CopyTo(stream);
+                        content.CopyTo(stream);
                         bytes = stream.ToArray();
                     }
 

@@ -529,7 +529,7 @@ namespace Branonor.KronoDesk.Service.Email.Service
 			string remoteAttachmentUrl = "";
 			try
 			{
-				remoteAttachmentUrl = spiraInfo.ServerAppUrl.ToString().JoinUriSegments($"{projectId}/Attachment");
+				remoteAttachmentUrl = spiraInfo.ServerAppUrl.JoinUriSegments($"{projectId}/Attachment");
 			}
 			catch (Exception ex)
 			{

@@ -134,7 +134,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
 
                                 //Get any CCs - Add them to the ticket_emails table, but do not create any users, ect
                                 List<string> ccs = null;
-                                if (message.CC != null && (message.CC as HeaderValueCollection).Count > 0)
+                                if (message.CC != null && message.CC.Count > 0)
                                 {
                                     ccs = message.CC.Select(f => f.Address).Distinct().ToList();
                                 }
@@ -275,7 +275,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
 
                                         //Handle when second match method returns an artifact match
                                         //Find type from artifacts, we know this one is a product
-                                        var artifact = matchingArtifactsSubject.FirstOrDefault(find => (int)find.Item1 == (int)Krono_ArtifactTypeEnum.Product);
+                                        var artifact = matchingArtifactsSubject.FirstOrDefault(find => find.Item1 == Krono_ArtifactTypeEnum.Product);
                                         long artId = artifact.Item2;
 
                                         //Ensure that we match if this is a product, as we won't really know otherwise! Check list to see if its a match of any kind
@@ -474,7 +474,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                 //Handle
                 if (type != Krono_ArtifactTypeEnum.Undefiened && int.TryParse(id, out int idParsed))
                 {
-                    artifacts.Add(new(type, (long)idParsed));
+                    artifacts.Add(new(type, idParsed));
                 }
                 else if (type == Krono_ArtifactTypeEnum.Undefiened)
                 {
@@ -490,14 +490,14 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                 {
                     if (message.Subject.Contains(product.ProductToken))
                     {
-                        artifacts.Add(new(Krono_ArtifactTypeEnum.Product, (long)product.ProductId));
+                        artifacts.Add(new(Krono_ArtifactTypeEnum.Product, product.ProductId));
                     }
                 }
                 foreach (Krono_RemoteProduct product in products)
                 {
                     if (messageText.Contains(product.ProductToken))
                     {
-                        artifacts.Add(new(Krono_ArtifactTypeEnum.Product, (long)product.ProductId));
+                        artifacts.Add(new(Krono_ArtifactTypeEnum.Product, product.ProductId));
                     }
                 }
 
@@ -506,7 +506,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                 {
                     if (message.Subject.Contains(product.Name))
                     {
-                        artifacts.Add(new(Krono_ArtifactTypeEnum.Product, (long)product.ProductId));
+                        artifacts.Add(new(Krono_ArtifactTypeEnum.Product, product.ProductId));
                     }
                 }
 
@@ -514,7 +514,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                 {
                     if (messageText.Contains(product.Name))
                     {
-                        artifacts.Add(new(Krono_ArtifactTypeEnum.Product, (long)product.ProductId));
+                        artifacts.Add(new(Krono_ArtifactTypeEnum.Product, product.ProductId));
                     }
                 }
             }
@@ -682,7 +682,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
             string linkPreParse = "";
             try
             {
-                linkPreParse = spiraInfo.ServerAppUrl.ToString().JoinUriSegments("/Attachment");
+                linkPreParse = spiraInfo.ServerAppUrl.JoinUriSegments("/Attachment");
             }
             catch (Exception ex)
             {

@@ -52,7 +52,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
             Dictionary<string, MailMessage> newMessages;
 
             //get a list of the blocked emails for the specified application server
-            List<string> blockedMessages = service.System_BlockedEmails();
+            List<string> blockedEmails = service.System_BlockedEmails();
 
             //Get a list of system seperators
             service.System_Seperators();
@@ -110,7 +110,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                         {
                             //See if the message passes the filters set in the account proerties, as well as not being set as a block email
                             //If it passes, the bool is set to pass, else the filter that dropped the mail
-                            var (passed, droppedFilter) = EmailUtils.DoesMessageClearFilters(message, mSettings, blockedMessages);
+                            var (passed, droppedFilter) = EmailUtils.DoesMessageClearFilters(message, mSettings, blockedEmails);
                             if (passed)
                             {
                                 bool successfullyImported = true;
@@ -674,7 +674,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
         /// <param name="messageText"></param>
         /// <param name="attachments"></param>
         /// <returns></returns>
-        private string processMailTextForAttachments(string messageText, List<AttachmentMapping> attachments, WebApplicationDetails spiraInfo)
+        private string processMailTextForAttachments(string messageText, List<AttachmentMapping> attachments, WebApplicationDetails kronoInfo)
         {
             EvtLogger.Enter();
             string cleaned = messageText;
@@ -682,7 +682,7 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
             string linkPreParse = "";
             try
             {
-                linkPreParse = spiraInfo.ServerAppUrl.JoinUriSegments("/Attachment");
+                linkPreParse = kronoInfo.ServerAppUrl.JoinUriSegments("/Attachment");
             }
             catch (Exception ex)
             {
@@ -696,8 +696,8 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                     var attchs = attachments.Where(at => string.Equals(at.Filename, match.Groups["imagename"].Value) || string.Equals(at.DisplayName, match.Groups["imagename"].Value) || string.Equals(at.EWSContentId, match.Groups["imagename"].Value));
                     if (attchs.Count() == 1)
                     {
-                        var aId = attchs.Single();
-                        var link = string.Format("{0}/{1}.aspx", linkPreParse, aId.AttachmentId); //Note lower case sensitivity here.
+                        var mapping = attchs.Single();
+                        var link = string.Format("{0}/{1}.aspx", linkPreParse, mapping.AttachmentId); //Note lower case sensitivity here.
 
                         cleaned = cleaned.Replace(match.Value, "<img src=\"" + link + "\">");
                     }
@@ -716,8 +716,8 @@ namespace Branonor.KronoDesk.Service.Email.Service.Thread_Classes
                     var attchs = attachments.Where(at => ("cid:" + at.Filename).Equals(match.Groups["imagename"].Value) || ("cid:" + at.DisplayName).Equals(match.Groups["imagename"].Value) || ("cid:" + at.EWSContentId).Equals(match.Groups["imagename"].Value));
                     if (attchs.Count() == 1)
                     {
-                        var aId = attchs.Single();
-                        string link = string.Format("{0}/{1}.aspx", linkPreParse, aId.AttachmentId); //Note lower case sensitivity here.
+                        var mapping = attchs.Single();
+                        string link = string.Format("{0}/{1}.aspx", linkPreParse, mapping.AttachmentId); //Note lower case sensitivity here.
 
                         cleaned = cleaned.Replace(match.Groups["imagename"].Value, link);
                     }

@@ -178,7 +178,7 @@ namespace StandIn
 		{
 			if (item != null)
 			{
-				((JObject)item).Merge(JObject.Parse(body));
+				((JObject)item).Merge(JObject.Parse(body), new JsonMergeSettings() { MergeArrayHandling = MergeArrayHandling.Replace });
 				Console.WriteLine(what);
 			}
 			return item;
